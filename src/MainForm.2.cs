@@ -136,7 +136,6 @@ public sealed partial class MainForm
         {
             Description = "Choose the folder Claude works in. Claude can read and change files in it.",
             SelectedPath = _s.Folder,
-            UseDescriptionForTitle = true,
         };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         _s.Folder = dialog.SelectedPath;
