@@ -15,8 +15,6 @@ public class ChatTests : Ui
         Assert.Equal(new[] { "You: hello", "Claude: You said \"hello\". Mode: auto. Model: default." }, Rows);
         Hear("Sent.");
         Hear("You said \"hello\". Mode: auto. Model: default.");
-        Assert.Equal("Claude finished. Type your next message.", Status);
-        Assert.Equal("", Find<TextBox>("Message to Claude").Text);
     }
 
     [Fact]

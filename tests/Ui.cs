@@ -44,7 +44,7 @@ public abstract class Ui : IDisposable
         var end = DateTime.Now.AddSeconds(20);
         while (!done())
         {
-            if (DateTime.Now > end) throw new TimeoutException("Waited for " + what + ". Status: " + (Form == null ? "" : Status) + ". Heard:\n" + Spoken);
+            if (DateTime.Now > end) throw new TimeoutException("Waited for " + what + ". Heard:\n" + Spoken);
             Application.DoEvents();
             Thread.Sleep(5);
         }
@@ -83,11 +83,11 @@ public abstract class Ui : IDisposable
         typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(box, new object[] { new KeyEventArgs(keys) });
     }
 
-    protected void Type(string text, string box = "Message to Claude")
+    protected void Type(string text)
     {
-        var b = Find<TextBox>(box);
-        b.Focus();
-        b.Text = text;
+        var box = Find<TextBox>("Message to Claude");
+        box.Focus();
+        box.Text = text;
     }
 
     // Types a message, sends it, and waits for Claude to finish.
