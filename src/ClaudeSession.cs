@@ -58,7 +58,8 @@ public sealed class ClaudeSession : IDisposable
             string? line;
             while ((line = p.StandardOutput.ReadLine()) != null) Read(line);
             p.WaitForExit();
-            if (p.ExitCode != 0 && errors.Result.Trim().Length > 0) Raise("error", errors.Result.Trim());
+            var error = errors.Result.Trim();
+            if (p.ExitCode != 0 && error.Length > 0) Raise("error", error);
             Working = false;
             Raise("finished", "");
         }) { IsBackground = true }.Start();

@@ -20,7 +20,7 @@ public static class RecentChats
         {
             try
             {
-                var lines = File.ReadAllLines(path).Where(l => l.Trim().Length > 0).Select(JObject.Parse).ToList();
+                var lines = Lines(path).ToList();
                 var first = lines.FirstOrDefault(o => Said(o).Any(m => m.Who == "You"));
                 if (first == null) continue;
                 var id = Path.GetFileNameWithoutExtension(path);
@@ -44,8 +44,7 @@ public static class RecentChats
         All().Where(c => string.Equals(Trim(c.Folder), Trim(folder), StringComparison.OrdinalIgnoreCase)).Take(count);
 
     // The conversation in order: the user's words as "You", Claude's text as "Claude".
-    public static List<(string Who, string Text)> Messages(Chat chat) =>
-        File.ReadAllLines(chat.Path).Where(l => l.Trim().Length > 0).SelectMany(l => Said(JObject.Parse(l))).ToList();
+    public static List<(string Who, string Text)> Messages(Chat chat) => Lines(chat.Path).SelectMany(Said).ToList();
 
     // The folder to resume the chat in. Claude Code finds a session only under the project folder
     // of the folder it runs in, so a chat whose folder is gone is copied to the fallback's.
@@ -60,6 +59,8 @@ public static class RecentChats
 
     public static void Delete(Chat chat) =>
         FileSystem.DeleteFile(chat.Path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+
+    private static IEnumerable<JObject> Lines(string path) => File.ReadAllLines(path).Where(l => l.Trim().Length > 0).Select(JObject.Parse);
 
     private static string ProjectFolder(string folder) => Path.Combine(Projects, Regex.Replace(folder, "[^A-Za-z0-9]", "-"));
 
