@@ -13,7 +13,7 @@ public sealed partial class MainForm
     private void OpenChat(Chat? chat, string? say)
     {
         // The old session is disposed before the screen is cleared and a new session built, so the
-        // old one raises no more events.
+        // old one raises no more events; those it raised before are dropped below.
         _session?.Dispose();
         _list.Items.Clear();
         _reader.Clear();
@@ -29,16 +29,16 @@ public sealed partial class MainForm
         var folder = _s.Folder;
         if (chat != null)
         {
-            // PrepareToResume gives the folder to run in. If it fails, chat becomes null so a new
-            // session starts in the settings folder with no id.
+            // PrepareToResume gives the folder to run in. If it fails, the screen is cleared and chat
+            // becomes null so a new session starts in the settings folder with no id.
             try { folder = RecentChats.PrepareToResume(chat, _s.Folder); }
-            catch (Exception e) { MessageBox.Show(this, "That chat couldn't be opened: " + e.Message, "TalkCode"); chat = null; }
+            catch (Exception e) { MessageBox.Show(this, "That chat couldn't be opened: " + e.Message, "TalkCode"); chat = null; say = null; _list.Items.Clear(); _reader.Clear(); }
         }
 
-        _session = new ClaudeSession(folder, chat?.Id);
+        var session = _session = new ClaudeSession(folder, chat?.Id);
         // BeginInvoke runs each event on the UI thread, in order, without blocking whoever raised
-        // it.
-        _session.Event += e => BeginInvoke(() => OnEvent(e));
+        // it. Events still queued when another chat is opened are dropped.
+        _session.Event += e => BeginInvoke(() => { if (_session == session) OnEvent(e); });
         Text = (chat != null ? chat.Title + " - " : "") + "TalkCode";
         SetStatus("Ready. Claude works in " + folder + ".");
         if (say != null) ScreenReader.Speak(this, say);
@@ -159,8 +159,8 @@ public sealed partial class MainForm
         // working leaves a running turn uncut.
         var id = _session.SessionId;
         _session.Dispose();
-        _session = new ClaudeSession(_session.Folder, id);
-        _session.Event += e => BeginInvoke(() => OnEvent(e));
+        var session = _session = new ClaudeSession(_session.Folder, id);
+        _session.Event += e => BeginInvoke(() => { if (_session == session) OnEvent(e); });
     }
 
     private void Send()
