@@ -26,12 +26,12 @@ public sealed partial class MainForm
         // reading box.
         if (_list.Items.Count > 0) _list.SelectedIndex = _list.Items.Count - 1;
 
-        var folder = _s.Folder;
+        var folder = _settings.Folder;
         if (chat != null)
         {
             // PrepareToResume gives the folder to run in. If it fails, the screen is cleared and chat
             // becomes null so a new session starts in the settings folder with no id.
-            try { folder = RecentChats.PrepareToResume(chat, _s.Folder); }
+            try { folder = RecentChats.PrepareToResume(chat, _settings.Folder); }
             catch (Exception e) { MessageBox.Show(this, "That chat couldn't be opened: " + e.Message, "TalkCode"); chat = null; say = null; _list.Items.Clear(); _reader.Clear(); }
         }
 
@@ -48,7 +48,7 @@ public sealed partial class MainForm
     private void ContinueLast()
     {
         // Only chats in the current folder count here. OpenRecent covers every folder.
-        var last = RecentChats.For(_s.Folder, 1).FirstOrDefault();
+        var last = RecentChats.For(_settings.Folder, 1).FirstOrDefault();
         if (last == null) { ScreenReader.Speak(this, "There are no chats in this folder yet."); return; }
         OpenChat(last, "Continuing: " + last.Title);
     }
@@ -135,14 +135,14 @@ public sealed partial class MainForm
         using var dialog = new FolderBrowserDialog
         {
             Description = "Choose the folder Claude works in. Claude can read and change files in it.",
-            SelectedPath = _s.Folder,
+            SelectedPath = _settings.Folder,
         };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        _s.Folder = dialog.SelectedPath;
-        _s.Save();
+        _settings.Folder = dialog.SelectedPath;
+        _settings.Save();
         // Changing folder always starts a new chat, so the old conversation isn't carried into
         // another folder.
-        OpenChat(null, "Claude now works in " + _s.Folder + ". New chat.");
+        OpenChat(null, "Claude now works in " + _settings.Folder + ". New chat.");
     }
 
     private void SignIn()
@@ -208,20 +208,20 @@ public sealed partial class MainForm
                 break;
             case "session":
                 // The id is saved as soon as it arrives, before the reply.
-                _s.LastSessionId = e.Text;
-                _s.Save();
+                _settings.LastSessionId = e.Text;
+                _settings.Save();
                 break;
             case "reply":
                 _lastReply = e.Text;
                 Add("Claude", e.Text);
                 // interrupt: false queues replies and steps behind earlier speech instead of
                 // cutting it off.
-                if (_s.SpeakReplies) ScreenReader.Speak(this, e.Text, interrupt: false);
+                if (_settings.SpeakReplies) ScreenReader.Speak(this, e.Text, interrupt: false);
                 break;
             case "step":
                 Add("Step", e.Text);
                 SetStatus(e.Text);
-                if (_s.SpeakSteps) ScreenReader.Speak(this, e.Text, interrupt: false);
+                if (_settings.SpeakSteps) ScreenReader.Speak(this, e.Text, interrupt: false);
                 break;
             case "stepFailed":
                 Add("Step failed", e.Text);
@@ -232,7 +232,7 @@ public sealed partial class MainForm
                 break;
             case "finished":
                 SetStatus("Claude finished. Type your next message.");
-                if (_s.SoundWhenFinished) System.Media.SystemSounds.Asterisk.Play();
+                if (_settings.SoundWhenFinished) System.Media.SystemSounds.Asterisk.Play();
                 ScreenReader.Speak(this, "Claude finished.", interrupt: false);
                 break;
         }
@@ -264,7 +264,7 @@ public sealed partial class MainForm
         var working = _session?.Working == true;
         // The mode is spoken as its stored id, such as "acceptEdits", not the menu label.
         ScreenReader.Speak(this, (working ? "Claude is working. " : "Claude is waiting for you. ") + _status.Text +
-            $" Folder: {_s.Folder}. Mode: {_s.PermissionMode}.");
+            $" Folder: {_settings.Folder}. Mode: {_settings.PermissionMode}.");
     }
 
     private void SetStatus(string s) => _status.Text = s;
@@ -274,7 +274,7 @@ public sealed partial class MainForm
         var item = new ToolStripMenuItem(text) { Checked = get(), CheckOnClick = true };
         // CheckOnClick flips Checked before this runs, so the new value is stored and saved at
         // once.
-        item.CheckedChanged += (_, _) => { set(item.Checked); _s.Save(); };
+        item.CheckedChanged += (_, _) => { set(item.Checked); _settings.Save(); };
         return item;
     }
 

@@ -45,7 +45,7 @@ public sealed partial class MainForm : Form
     private readonly ToolStripStatusLabel _status = new() { Spring = true, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
     private ClaudeSession? _session;
     private string _lastReply = "";
-    private readonly AppSettings _s = AppSettings.Current;
+    private readonly AppSettings _settings = AppSettings.Current;
 
     public MainForm()
     {
@@ -156,11 +156,11 @@ public sealed partial class MainForm : Form
         {
             // Tag holds the mode so the click handler can check exactly one sibling, like radio
             // buttons.
-            var item = new ToolStripMenuItem(label) { Checked = _s.PermissionMode == mode, Tag = mode };
+            var item = new ToolStripMenuItem(label) { Checked = _settings.PermissionMode == mode, Tag = mode };
             item.Click += (_, _) =>
             {
-                _s.PermissionMode = mode;
-                _s.Save();
+                _settings.PermissionMode = mode;
+                _settings.Save();
                 foreach (ToolStripMenuItem sibling in perm.DropDownItems) sibling.Checked = (string?)sibling.Tag == mode;
                 // The session is rebuilt so the new mode applies. Restart does nothing while
                 // Claude is working.
@@ -174,11 +174,11 @@ public sealed partial class MainForm : Form
         // The empty id is the Default entry. Tag comparison treats it like any other id.
         foreach (var (id, label) in new[] { ("", "&Default"), ("opus", "&Opus"), ("sonnet", "&Sonnet"), ("fable", "&Fable"), ("haiku", "&Haiku") })
         {
-            var item = new ToolStripMenuItem(label) { Checked = _s.Model == id, Tag = id };
+            var item = new ToolStripMenuItem(label) { Checked = _settings.Model == id, Tag = id };
             item.Click += (_, _) =>
             {
-                _s.Model = id;
-                _s.Save();
+                _settings.Model = id;
+                _settings.Save();
                 foreach (ToolStripMenuItem sibling in model.DropDownItems) sibling.Checked = (string?)sibling.Tag == id;
                 Restart();
                 ScreenReader.Speak(this, "Changed. It applies to your next message.");
@@ -191,10 +191,10 @@ public sealed partial class MainForm : Form
             perm,
             model,
             new ToolStripSeparator(),
-            Check("Speak Claude's &Replies", () => _s.SpeakReplies, v => _s.SpeakReplies = v),
-            Check("Speak Claude's S&teps", () => _s.SpeakSteps, v => _s.SpeakSteps = v),
-            Check("&Sound When Claude Finishes", () => _s.SoundWhenFinished, v => _s.SoundWhenFinished = v),
-            Check("&Enter Sends (Shift+Enter for a New Line)", () => _s.EnterSends, v => _s.EnterSends = v),
+            Check("Speak Claude's &Replies", () => _settings.SpeakReplies, v => _settings.SpeakReplies = v),
+            Check("Speak Claude's S&teps", () => _settings.SpeakSteps, v => _settings.SpeakSteps = v),
+            Check("&Sound When Claude Finishes", () => _settings.SoundWhenFinished, v => _settings.SoundWhenFinished = v),
+            Check("&Enter Sends (Shift+Enter for a New Line)", () => _settings.EnterSends, v => _settings.EnterSends = v),
         });
 
         var help = new ToolStripMenuItem("&Help");
@@ -208,7 +208,7 @@ public sealed partial class MainForm : Form
     {
         // Shift+Enter falls through to AcceptsReturn for a new line. Ctrl+Enter is left to the
         // Send shortcut.
-        if (e.KeyCode == Keys.Enter && _s.EnterSends && !e.Shift && !e.Control)
+        if (e.KeyCode == Keys.Enter && _settings.EnterSends && !e.Shift && !e.Control)
         {
             e.Handled = e.SuppressKeyPress = true;
             Send();
