@@ -191,7 +191,7 @@ public sealed partial class MainForm
     {
         var session = _session;
         if (session == null || !session.Working) { ScreenReader.Speak(this, "Claude isn't working on anything."); return; }
-        _session!.Stop();
+        session.Stop();
         SetStatus("Stopping...");
         ScreenReader.Speak(this, "Stopping Claude.");
     }
