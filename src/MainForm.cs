@@ -227,7 +227,7 @@ public sealed partial class MainForm : Form
             var current = Array.FindIndex(order, c => c.ContainsFocus);
             // Adding 2 steps back by one without going negative. From the message box (2), F6 goes
             // to 0 and Shift+F6 to 1. From nowhere (-1), F6 goes to 0 and Shift+F6 to 1.
-            var next = keyData == Keys.F6 ? (current + 1) % 3 : (current + 2) % 3;
+            var next = keyData == Keys.F6 ? (current + 1) % order.Length : (current + 2) % order.Length;
             order[next].Focus();
             return true;
         }
